@@ -23,7 +23,9 @@ namespace IxneLio
 
             // DPI mode has to be set before any window is created.
             ApplicationConfiguration.Initialize();
+#if NET
             Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+#endif
 
             Application.ThreadException += (_, e) => LogAndShowCrash(e.Exception);
             AppDomain.CurrentDomain.UnhandledException += (_, e) =>

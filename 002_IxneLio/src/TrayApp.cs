@@ -94,7 +94,7 @@ public sealed class TrayApp : ApplicationContext
         if (_quick != null) return _quick;
         _quick = new QuickForm(_cfg);
         _quick.TokenInvalid += () => { ShowMain(); _main.ReRegisterUser(); };
-        _quick.OpenInMainRequested += text => { ShowMain(); _main.LoadText(text, translateNow: true); };
+        _quick.OpenInMainRequested += text => { ShowMain(); _main.LoadText(text, translate: true); };
         return _quick;
     }
 

@@ -5,7 +5,7 @@ namespace IxneLio;
 
 public enum AppTheme { Dark, Light }
 
-public enum BtnKind { Primary, Secondary, Ghost, Success, Danger }
+public enum BtnKind { Primary, Secondary, Ghost, Success, Danger, Accent }
 
 /// <summary>
 /// Win32 user32 imports used for the global hotkey, foreground switching, simulated keystrokes and
@@ -49,4 +49,10 @@ internal static class Native
 
     [DllImport("user32.dll")]
     public static extern nint SendMessage(nint hWnd, int msg, nint wParam, nint lParam);
+
+    [DllImport("user32.dll")]
+    public static extern uint GetWindowThreadProcessId(nint hWnd, out uint processId);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    public static extern int GetWindowText(nint hWnd, System.Text.StringBuilder sb, int max);
 }

@@ -63,6 +63,7 @@ public sealed class HotkeyWindow : NativeWindow, IDisposable
     public void Dispose()
     {
         Unregister();
-        DestroyHandle();
+        // Mono cannot destroy a window that belongs to no control; the process then ends it.
+        try { DestroyHandle(); } catch (InvalidCastException) { }
     }
 }

@@ -64,7 +64,6 @@ public class SettingsForm : Form
         lstApps = Add(new ListBox { BorderStyle = BorderStyle.FixedSingle }, 110);
         lstApps.Items.AddRange(cfg.SelectionPopupApps.ToArray<object>());
         cmbApp = Add(new ComboBox { DropDownStyle = ComboBoxStyle.DropDown }, 28, width: 290);
-        cmbApp.Format += (_, e) => { if (e.ListItem is InstalledApp a) e.Value = $"{a.Name} ({a.Process})"; };
         y -= 36;
         var btnAdd = Add(new ModernButton { Text = "Ekle" }, 28, 322, 84);
         y -= 36;

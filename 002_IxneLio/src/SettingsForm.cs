@@ -96,9 +96,11 @@ public class SettingsForm : Form
 
     private void AddApp()
     {
-        string process = cmbApp.SelectedItem is InstalledApp app ? app.Process : cmbApp.Text.Trim();
+        // A name typed over a picked app wins over the pick.
+        string process = cmbApp.SelectedItem is InstalledApp app && cmbApp.Text == app.ToString() ? app.Process : cmbApp.Text.Trim();
         if (process.Length == 0 || lstApps.Items.Cast<string>().Contains(process, StringComparer.OrdinalIgnoreCase)) return;
         lstApps.Items.Add(process);
+        cmbApp.SelectedIndex = -1;
         cmbApp.Text = "";
     }
 

@@ -36,8 +36,7 @@ public class MainFormTests : AppTest
         Assert.Equal(3, _words.Controls.Count);
         var word = All(_words.Controls[1]).OfType<Label>().First();
         Assert.Equal("رسول", word.Text);
-        typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-            .Invoke(word, new object[] { EventArgs.Empty });
+        RaiseClick(word);
         Assert.Equal("رسول", Clipboard.GetText());
 
         Translate("hello world");

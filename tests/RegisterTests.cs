@@ -44,8 +44,7 @@ public class RegisterTests : AppTest
         var label = Find<Label>(main, l => l.Text.StartsWith(cfg.Username));
         using (AnswerDialogs(d => { if (d is RegisterForm r) Submit(r, newName, "Kaydet"); }))
         {
-            typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-                .Invoke(label, new object[] { EventArgs.Empty });
+            RaiseClick(label);
         }
         Assert.Equal((newName, token), (ConfigManager.Load().Username, ConfigManager.Load().UserToken));
         Assert.StartsWith(newName, label.Text);

@@ -84,6 +84,10 @@ public abstract class AppTest : IDisposable
 
     protected static void Click(Control root, string text) => Find<ModernButton>(root, b => b.Text == text).PerformClick();
 
+    /// <summary>Clicks a control that has no PerformClick, such as a label.</summary>
+    protected static void RaiseClick(Control control) =>
+        typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, new object[] { EventArgs.Empty });
+
     protected static T Field<T>(object owner, string name) =>
         (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
 

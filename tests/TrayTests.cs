@@ -6,6 +6,7 @@ namespace IxneLio.Tests;
 /// <summary>Start-up and the tray's jobs, joined as Program and TrayApp join them.</summary>
 public class TrayTests : AppTest
 {
+    private static readonly Type Program = typeof(TrayApp).Assembly.GetType("IxneLio.Program")!;
     private TrayApp? _app;
 
     private TrayApp Start(AppConfig cfg, bool hidden = false) =>
@@ -24,9 +25,8 @@ public class TrayTests : AppTest
     {
         ConfigManager.Save(Unregistered().With(c => c.Theme = AppTheme.Light));
         var shown = new List<Form>();
-        var main = typeof(TrayApp).Assembly.GetType("IxneLio.Program")!.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;
         using (AnswerDialogs(d => { shown.Add(d); d.Close(); }))
-            main.Invoke(null, new object[] { new string[0] });
+            Program.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { new string[0] });
         Assert.IsType<RegisterForm>(Assert.Single(shown));
         Assert.Empty(Application.OpenForms.OfType<MainForm>());
         Assert.Equal((AppTheme.Light, Color.FromArgb(243, 246, 251)), (Theme.Current, Theme.Bg));
@@ -38,7 +38,7 @@ public class TrayTests : AppTest
     {
         var shown = new List<Form>();
         using (AnswerDialogs(shown.Add))
-            typeof(TrayApp).Assembly.GetType("IxneLio.Program")!.GetMethod("LogAndShowCrash", BindingFlags.NonPublic | BindingFlags.Static)!
+            Program.GetMethod("LogAndShowCrash", BindingFlags.NonPublic | BindingFlags.Static)!
                 .Invoke(null, new object[] { new InvalidOperationException("beklenmedik durum") });
         Assert.Contains("beklenmedik durum", File.ReadAllText(Path.Combine(AppData, "IxneLio", "crash.log")));
         Assert.Single(shown);

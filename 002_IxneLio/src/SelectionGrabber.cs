@@ -12,8 +12,7 @@ public static class SelectionGrabber
     private const byte VK_C = 0x43;
     private const uint KEYEVENTF_KEYUP = 2;
 
-    public static string RecentLogPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IxneLio", "recent.txt");
+    public static string RecentLogPath => Path.Combine(ConfigManager.Folder, "recent.txt");
 
     /// <summary>The clipboard text after the copy, or null when nothing new was copied.</summary>
     public static async Task<string?> GrabAsync()
@@ -39,25 +38,25 @@ public static class SelectionGrabber
 
     private static bool IsHeld(params int[] keys) => keys.Any(k => (Native.GetAsyncKeyState(k) & 0x8000) != 0);
 
-    /// <summary>The process id and name of the foreground window's owner; (0, "") when there is none.</summary>
-    internal static (uint Pid, string Name) ForegroundProcess()
+    /// <summary>The foreground window with its owner's process id and name; (0, 0, "") when there is none.</summary>
+    internal static (nint Window, uint Pid, string Name) ForegroundProcess()
     {
         nint hwnd = Native.GetForegroundWindow();
-        if (hwnd == 0) return (0, "");
+        if (hwnd == 0) return (0, 0, "");
         Native.GetWindowThreadProcessId(hwnd, out uint pid);
-        try { using var p = Process.GetProcessById((int)pid); return (pid, p.ProcessName); }
-        catch { return (pid, ""); }
+        try { using var p = Process.GetProcessById((int)pid); return (hwnd, pid, p.ProcessName); }
+        catch { return (hwnd, pid, ""); }
     }
 
     private static void LogForeground()
     {
         try
         {
-            var (pid, name) = ForegroundProcess();
+            var (hwnd, pid, name) = ForegroundProcess();
             if (pid == 0) return;
             var title = new StringBuilder(256);
-            Native.GetWindowText(Native.GetForegroundWindow(), title, title.Capacity);
-            Directory.CreateDirectory(Path.GetDirectoryName(RecentLogPath)!);
+            Native.GetWindowText(hwnd, title, title.Capacity);
+            Directory.CreateDirectory(ConfigManager.Folder);
             File.AppendAllText(RecentLogPath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}|{name} | {title}\n");
         }
         catch { }
@@ -69,7 +68,7 @@ public static class SelectionGrabber
     {
         using (var me = WindowsIdentity.GetCurrent())
             if (new WindowsPrincipal(me).IsInRole(WindowsBuiltInRole.Administrator)) return false;
-        var (pid, _) = ForegroundProcess();
+        var (_, pid, _) = ForegroundProcess();
         if (pid == 0) return false;
         try
         {

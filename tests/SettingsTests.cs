@@ -109,10 +109,11 @@ public class SettingsTests : AppTest
             "bozuk satır",
             "|zamansız",
             "2026-12-04 10:00:00|unins000 | Kaldır",
+            "2026-12-05 10:00:00 | notepad | Boşluklu satır",
             "dün|eskiprogram",
         });
         var apps = InstalledApps.RecentFromLog();
-        Assert.Equal(new[] { ("Yeni başlık", "notepad"), ("Rapor", "winword"), ("eskiprogram", "eskiprogram") },
+        Assert.Equal(new[] { ("Boşluklu satır", "notepad"), ("Rapor", "winword"), ("eskiprogram", "eskiprogram") },
             apps.Select(a => (a.Name, a.Process)));
         Assert.Equal(2, InstalledApps.RecentFromLog(2).Count);
     }

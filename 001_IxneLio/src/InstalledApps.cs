@@ -121,7 +121,7 @@ public static class InstalledApps
                 // '|' as the first character, are skipped.
                 int bar = line.IndexOf('|');
                 if (bar <= 0) continue;
-                string ts = line[..bar];
+                string ts = line[..bar].Trim();
                 string rest = line[(bar + 1)..];
                 int bar2 = rest.IndexOf(" | ", StringComparison.Ordinal);
                 string window = (bar2 >= 0 ? rest[..bar2] : rest).Trim();

@@ -91,7 +91,7 @@ public static class InstalledApps
                 // The timestamp itself contains no '|', so the first bar ends it. A bar at
                 // position 0 means there is no timestamp and the line is skipped.
                 if (bar <= 0) continue;
-                var when = line.Substring(0, bar);
+                var when = line.Substring(0, bar).Trim();
                 var rest = line.Substring(bar + 1);
                 // The process and title are split on " | " with spaces. A title that contains the
                 // same sequence stays whole, because only the first match splits.

@@ -127,8 +127,10 @@ public class TrayTests : AppTest
         PumpUntil(() => Find<TextBox>(main, t => t.ReadOnly).Text == "qal rswl allh");
         Assert.Equal("قال رسول الله", Find<TextBox>(main, t => !t.ReadOnly).Text);
 
+        quick.ShowForText("قال");
         quick.ShowForText(null);
         Assert.Equal("", Find<TextBox>(quick, t => !t.ReadOnly).Text);
+        Assert.True(Find<ModernButton>(quick, b => b.Text == "Çevir").Enabled);
         Click(quick, "✕");
         Assert.False(quick.Visible);
         Menu("Çıkış").PerformClick();

@@ -101,7 +101,9 @@ public class QuickForm : Form
         if (txtSource.TextLength > 0) _ = TranslateAsync();
         else
         {
+            // A translation still running drops its result, so it will not enable the button again.
             _ver++;
+            btnTranslate.Enabled = true;
             txtResult.Clear();
             UiKit.RenderChips(flowWords, new List<WordEntry>(), _cfg.FontSize, null);
             lblStatus.Text = "Çevrilecek metni yazın ve Ctrl+Enter'a basın.";

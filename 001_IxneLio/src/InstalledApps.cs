@@ -111,43 +111,43 @@ public static class InstalledApps
             "IxneLio", "recent.txt");
         if (!File.Exists(path)) return new List<InstalledApp>();
 
-        var last = new Dictionary<string, (string pb, DateTime at)>(StringComparer.OrdinalIgnoreCase);
+        var last = new Dictionary<string, (string title, DateTime at)>(StringComparer.OrdinalIgnoreCase);
         try
         {
             // Only the last 1000 lines are read, which bounds the work on a growing log.
             foreach (string line in File.ReadLines(path).TakeLast(1000))
             {
-                // Each line is expected as "timestamp|window | proc". Lines with no '|', or with
+                // Each line is expected as "timestamp|process | title". Lines with no '|', or with
                 // '|' as the first character, are skipped.
                 int bar = line.IndexOf('|');
                 if (bar <= 0) continue;
                 string ts = line[..bar].Trim();
                 string rest = line[(bar + 1)..];
                 int bar2 = rest.IndexOf(" | ", StringComparison.Ordinal);
-                string window = (bar2 >= 0 ? rest[..bar2] : rest).Trim();
-                string proc = bar2 >= 0 ? rest[(bar2 + 3)..].Trim() : "";
-                if (string.IsNullOrWhiteSpace(window) || IsNoise(window, null)) continue;
+                string proc = (bar2 >= 0 ? rest[..bar2] : rest).Trim();
+                string title = bar2 >= 0 ? rest[(bar2 + 3)..].Trim() : "";
+                if (string.IsNullOrWhiteSpace(proc) || IsNoise(proc, null)) continue;
 
                 // An unparsable timestamp stays at MinValue. That entry sorts last and is replaced
-                // by any later parsed entry for the same window.
+                // by any later parsed entry for the same process.
                 DateTime at = DateTime.MinValue;
                 if (DateTime.TryParseExact(ts, "yyyy-MM-dd HH:mm:ss",
                         System.Globalization.CultureInfo.InvariantCulture,
                         System.Globalization.DateTimeStyles.None, out var d)) at = d;
 
-                // Only the newest entry per window is kept. On equal timestamps, the line read
+                // Only the newest entry per process is kept. On equal timestamps, the line read
                 // first wins.
-                if (!last.TryGetValue(window, out var cur) || cur.at < at)
-                    last[window] = (proc, at);
+                if (!last.TryGetValue(proc, out var cur) || cur.at < at)
+                    last[proc] = (title, at);
             }
         }
         catch { }
 
-        // The display text is the part after " | ", or the window text when that part is empty.
-        // The window text becomes the Process field, and the path is always empty.
+        // The display text is the title, or the process name when the title is empty. The path is
+        // always empty.
         return last.OrderByDescending(kv => kv.Value.at).Take(max)
             .Select(kv => new InstalledApp(
-                string.IsNullOrWhiteSpace(kv.Value.pb) ? kv.Key : kv.Value.pb, kv.Key, ""))
+                string.IsNullOrWhiteSpace(kv.Value.title) ? kv.Key : kv.Value.title, kv.Key, ""))
             .ToList();
     }
 

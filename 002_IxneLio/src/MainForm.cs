@@ -366,7 +366,7 @@ namespace IxneLio
             int count = txtSource.Text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length;
             // Above 120 words, Arabic text is shown as "tam metin modu", matching the 120-word
             // limit for the word breakdown in the hints.
-            bool fullText = count > 120 && TranslatorService.IsArabic(txtSource.Text);
+            bool fullText = count > TranslatorService.MaxWords && TranslatorService.IsArabic(txtSource.Text);
             lblWordCount.Text = count == 0 ? "" : fullText ? $"{count} kelime  ·  tam metin modu" : $"{count} kelime";
         }
 
@@ -406,7 +406,7 @@ namespace IxneLio
                 return;
 
             // This call's own version number. It is compared again after the await.
-            int my = _ver = _ver + 1;
+            int my = ++_ver;
             SetBusy(true);
             SetStatus("Çevriliyor, lütfen bekleyin...", Theme.Accent);
 

@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Windows.Forms;
-using WinReg = Microsoft.Win32.Registry;
 
 namespace IxneLio;
 

@@ -154,7 +154,7 @@ public static class TranslatorService
             int len = Math.Min(wArr.Count, tokens.Length);
             for (int i = 0; i < len; i++)
             {
-                string originalArabic = tokens[i];
+                string vocalized = tokens[i];
                 string meaning = "";
 
                 if (wArr[i] is JsonArray pair && pair.Count >= 2)
@@ -163,18 +163,18 @@ public static class TranslatorService
                     // The model's vocalized form is used only if it still contains Arabic script;
                     // otherwise the raw token is kept.
                     if (!string.IsNullOrEmpty(modelArabic) && ArabicRe.IsMatch(modelArabic))
-                        originalArabic = modelArabic;
+                        vocalized = modelArabic;
                     meaning = SafeGetString(pair[1]).Trim();
                 }
                 else if (wArr[i] is JsonObject dict)
                 {
                     string modelArabic = SafeGetString(dict["w"] ?? dict["word"]).Trim();
                     if (!string.IsNullOrEmpty(modelArabic) && ArabicRe.IsMatch(modelArabic))
-                        originalArabic = modelArabic;
+                        vocalized = modelArabic;
                     meaning = SafeGetString(dict["m"] ?? dict["meaning"]).Trim();
                 }
 
-                entries.Add(new WordEntry(tokens[i], originalArabic, meaning));
+                entries.Add(new WordEntry(tokens[i], vocalized, meaning));
             }
         }
 

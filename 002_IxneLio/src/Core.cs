@@ -87,7 +87,7 @@ public static class TranslatorService
         string lang = Langs.TryGetValue(cfg.Language, out var v) ? v : "Turkish";
         string system = "Klasik Arapça ve İslami ilimler (tefsir, hadis, fıkıh, akaid, tarih, sözlükbilimi) alanında uzman bir mütercimsin. "
             + $"Kullanıcının metnini katıksız, akıcı, doğal ve edebi bir {lang} üslubuyla çevir.\n"
-            + $"Dil kuralları:\n"
+            + "Dil kuralları:\n"
             + $"- YALNIZCA {lang} kullan. Çevrilmemiş hiçbir Arapça kelime ya da İngilizce/başka yabancı kelimeler bırakma.\n"
             + $"- Klasik, fıkhi ve dilbilgisi terimlerini {lang} dilindeki yerleşik ve doğal karşılıklarıyla ifade et.\n"
             + $"- Şahıs ve yer adlarını {lang} yazım kurallarına uygun aktar.\n"
@@ -105,8 +105,8 @@ public static class TranslatorService
         string sentence = string.Join(' ', tokens);
         string system =
             "Classical Arabic (nahw/sarf) & lexicography expert. Output ONLY minified JSON: {\"w\":[[\"vocalized\",\"gloss\"],...],\"t\":\"translation\"}.\n"
-              + $"\"w\": 1-to-1 array matching every space-separated input token in exact order (never merge/split/skip):\n"
-              + $"- vocalized: complete, accurate i'rab/harakat in context; keep existing harakat; never alter rasm letters or punctuation.\n"
+              + "\"w\": 1-to-1 array matching every space-separated input token in exact order (never merge/split/skip):\n"
+              + "- vocalized: complete, accurate i'rab/harakat in context; keep existing harakat; never alter rasm letters or punctuation.\n"
               + $"- gloss: 1-4 words in pure {lang} reflecting morphological form (tense, person, number, voice) and all attached prefixes/pronouns; no grammar tags, Arabic script, or transliteration.\n"
               + $"\"t\": fluent, eloquent, idiomatic {lang} translation of the full sentence; render classical/legal terms naturally in {lang}; zero untranslated Arabic or foreign words.";
 

@@ -34,7 +34,7 @@ public class RegisterForm : Form
     private void BuildUi()
     {
         AutoScaleDimensions = new SizeF(96F, 96F);
-        AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
+        AutoScaleMode = AutoScaleMode.Dpi;
         Text = _isRename ? "Mütercim — Görünen Adı Değiştir" : "Mütercim — Kullanıcı Kaydı";
         Icon = Theme.AppIcon;
         ClientSize = new Size(560, 620);

@@ -385,7 +385,7 @@ namespace IxneLio
             txtSource.Clear();
             txtResult.Clear();
             // An empty list makes ShowWords hide the strip and show the hint again.
-            ShowWords(new System.Collections.Generic.List<WordEntry>(), EmptyHint);
+            ShowWords(new List<WordEntry>(), EmptyHint);
             SetStatus("Temizlendi.", Theme.Muted);
             txtSource.Focus();
         }
@@ -399,7 +399,7 @@ namespace IxneLio
                 RunTranslationAsync();
         }
 
-        private async System.Threading.Tasks.Task RunTranslationAsync()
+        private async Task RunTranslationAsync()
         {
             string text = txtSource.Text.Trim();
             if (text.Length == 0)
@@ -437,7 +437,7 @@ namespace IxneLio
             SetStatus(result.Words.Count > 0 ? $"Çeviri tamamlandı ({result.Words.Count} kelime çözümlendi)." : "Tam metin çevirisi tamamlandı.", Theme.Success);
         }
 
-        private void ShowWords(System.Collections.Generic.List<WordEntry> words, string emptyText)
+        private void ShowWords(List<WordEntry> words, string emptyText)
         {
             bool any = words.Count > 0;
             flowWords.Visible = any;

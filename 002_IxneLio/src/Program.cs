@@ -12,8 +12,8 @@ namespace IxneLio
         {
             // Owning the named mutex marks the first instance. The Local prefix limits it to the
             // current session.
-            using var singleInstance = new System.Threading.Mutex(true, "Local\\IxneLio.SingleInstance", out bool isFirst);
-            var showSignal = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, "Local\\IxneLio.Show");
+            using var singleInstance = new Mutex(true, "Local\\IxneLio.SingleInstance", out bool isFirst);
+            var showSignal = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\IxneLio.Show");
             if (!isFirst)
             {
                 // Zaten açık — oradaki pencereyi öne getir.
